@@ -103,16 +103,15 @@ namespace CrashReporter
             }
         }
         /// <summary>
-        /// The database is disposed before this returns, so callers hold a collection whose
-        /// database has already been closed.
+        /// The database is opened in shared mode, which opens the file for each operation only, so
+        /// callers can still count, read and delete through the returned collection while the
+        /// other methods open the same file.
         /// </summary>
-        public LiteCollection<CrashModel> LoadFromFile()
+        public ILiteCollection<CrashModel> LoadFromFile()
         {
-            using (var db = new LiteDatabase(DbFile))
-            {
-                var collection = db.GetCollection<CrashModel>("crashes");
-                return collection;
-            }
+            var db = new LiteDatabase($"Filename={DbFile};Connection=shared");
+            var collection = db.GetCollection<CrashModel>("crashes");
+            return collection;
         }
         public void LoadAndReport()
         {
@@ -125,7 +124,7 @@ namespace CrashReporter
                 {
                     // Local crashes are deleted only after the server returns 200. On failure they
                     // stay and are sent again next time.
-                    col.Delete(Query.All(Query.Ascending));
+                    col.DeleteAll();
                 }
             }
         }
@@ -208,7 +207,7 @@ namespace CrashReporter
 
         }
         public string DbFile { get; set; }
-        public string ServerAddress => "http://crashreport.example/api/";
+        public string ServerAddress { get; set; } = "http://crashreport.example/api/";
         public string VersionName { get; set; }
         public string ApplicationName { get; set; }
         public ReporterClient(string applicationName, string versionName)

@@ -3,6 +3,14 @@ using System.ComponentModel.DataAnnotations;
 
 namespace CrashReporter.Model
 {
+    /// <summary>
+    /// The timestamps every stored model carries.
+    /// </summary>
+    public class BaseModel
+    {
+        public DateTime DateCreated { get; set; }
+        public DateTime DateUpdated { get; set; }
+    }
     public class ApplicationModel:BaseModel
     {
         [Required]
