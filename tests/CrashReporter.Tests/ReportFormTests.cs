@@ -6,8 +6,15 @@ using Xunit;
 
 namespace CrashReporter.Tests
 {
-    public class ReportFormTests
+    public class ReportFormTests : IClassFixture<CrashService>
     {
+        private readonly CrashService service;
+
+        public ReportFormTests(CrashService service)
+        {
+            this.service = service;
+        }
+
         // Runs LoadAndPrompt and hands the dialog, if one opens, to answer; tells whether it opened.
         internal static bool Prompt(ReporterClient client, Action<ReportForm> answer)
         {
@@ -50,11 +57,11 @@ namespace CrashReporter.Tests
         [Fact]
         public void SendWithoutTheBoxReportsAndStoresNoChoice()
         {
-            var client = ReporterClientTests.NewClient();
+            var client = service.NewClient();
             client.SaveToFile(new Exception("new"));
 
             Assert.True(Prompt(client, form => Click(form, "Send", false)));
-            Assert.Equal(1, client.LoadFromFile().Count());
+            Assert.Equal(0, client.LoadFromFile().Count());
             Assert.Null(client.GetUserOption());
         }
 
