@@ -14,7 +14,7 @@ namespace CrashReporter
 {
     /// <summary>
     /// Stores crash reports in a local LiteDB file and uploads them to a reporting service. Every
-    /// database method opens and disposes its own LiteDatabase on DbFile.
+    /// database method but LoadFromFile opens and disposes its own LiteDatabase on DbFile.
     /// </summary>
     public class ReporterClient
     {
