@@ -54,7 +54,14 @@ namespace CrashReporter.Tests
         }
     }
 
-    public class CrashServiceTests : IClassFixture<CrashService>
+    // One stand-in serves every test class that needs it.
+    [CollectionDefinition("CrashService")]
+    public class CrashServiceCollection : ICollectionFixture<CrashService>
+    {
+    }
+
+    [Collection("CrashService")]
+    public class CrashServiceTests
     {
         private class NoMessageException : Exception
         {

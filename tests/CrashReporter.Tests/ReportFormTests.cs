@@ -6,7 +6,8 @@ using Xunit;
 
 namespace CrashReporter.Tests
 {
-    public class ReportFormTests : IClassFixture<CrashService>
+    [Collection("CrashService")]
+    public class ReportFormTests
     {
         private readonly CrashService service;
 

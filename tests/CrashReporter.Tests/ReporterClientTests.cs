@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using CrashReporter.Ui;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
