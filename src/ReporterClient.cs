@@ -33,9 +33,7 @@ namespace CrashReporter
                 var client= new HttpClient();
                 client.BaseAddress = new Uri(ServerAddress);
                 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "Crash/ReportOne");
-                // StringContent with no media type is sent as text/plain, unlike the overloads
-                // that use PostAsJsonAsync.
-                request.Content = new StringContent(JsonConvert.SerializeObject(crash));
+                request.Content = new StringContent(JsonConvert.SerializeObject(crash), System.Text.Encoding.UTF8, "application/json");
                 // Blocking on Result holds the calling thread until the response arrives. Called
                 // from a UI thread, it freezes the UI for that time.
                 var result = client.SendAsync(request).Result;

@@ -9,11 +9,9 @@ var app = WebApplication.Create(args);
 var file = app.Configuration["CrashFile"] ?? "crashes.jsonl";
 var fileLock = new object();
 
-// The body is read as JSON whatever its content type: Report(CrashModel) sends text/plain.
-app.MapPost("/api/Crash/ReportOne", async (HttpRequest request) =>
-    Store(new List<CrashModel> { await JsonSerializer.DeserializeAsync<CrashModel>(request.Body, JsonSerializerOptions.Web) }));
-app.MapPost("/api/Crash/ReportAll", async (HttpRequest request) =>
-    Store(await JsonSerializer.DeserializeAsync<List<CrashModel>>(request.Body, JsonSerializerOptions.Web)));
+// Both routes bind JSON bodies only; any other content type gets 415.
+app.MapPost("/api/Crash/ReportOne", (CrashModel crash) => Store(new List<CrashModel> { crash }));
+app.MapPost("/api/Crash/ReportAll", (List<CrashModel> crashes) => Store(crashes));
 app.Run();
 
 // Stores nothing of a request that holds any invalid crash.
