@@ -136,14 +136,13 @@ namespace CrashReporter {
         }
 
         /// <summary>
-        /// The database is disposed on return, yet callers go on to count, read and delete through
-        /// the returned collection.
+        /// The database stays open, undisposed, so callers can count, read and delete through the
+        /// returned collection.
         /// </summary>
         public LiteCollection<CrashModel> LoadFromFile() {
-            using (var db = new LiteDatabase(DbFile)) {
-                var col = db.GetCollection<CrashModel>("crashes");
-                return col;
-            }
+            var db = new LiteDatabase(DbFile);
+            var col = db.GetCollection<CrashModel>("crashes");
+            return col;
         }
 
         public void LoadAndReport() {
