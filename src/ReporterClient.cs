@@ -132,17 +132,17 @@ namespace CrashReporter
         /// </summary>
         public void LoadAndPrompt()
         {
-            var ask = GetUserOption();
-            if (ask == null)
+            var userOption = GetUserOption();
+            if (userOption == null)
             {
-                var dt = GetLastPromptTime();
+                var lastPromptTime = GetLastPromptTime();
                 var col = LoadFromFile();
                 if (col.Count() > 0)
                 {
                     var list = col.Find(Query.All(Query.Ascending), 0, int.MaxValue).ToList();
                     // Strict greater-than: a crash stamped exactly at the prompt time does not
                     // prompt again.
-                    if (list.FindAll(item => item.DateCreated > dt).Count > 0)
+                    if (list.FindAll(item => item.DateCreated > lastPromptTime).Count > 0)
                     {
                         var dlg = ReportForm.Create(this, ApplicationName);
                         dlg.ShowDialog();
@@ -150,7 +150,7 @@ namespace CrashReporter
                     }
                 }
             }
-            else if (ask.Send)
+            else if (userOption.Send)
             {
                 LoadAndReport();
             }
